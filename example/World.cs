@@ -13,7 +13,7 @@ namespace VikingAllfather.Example
         public static Character Creature;
         public static CraftingStation Workbench, Forge;
         /// <summary>
-        /// Hosts the world (alone when port is 0), or joins the host at joinHost when it is given.
+        /// Hosts the world (alone when port is 0), or joins joinHost.
         /// </summary>
         public static Player Start(string playerName, string worldName, int port, string joinHost = null)
         {
@@ -22,12 +22,12 @@ namespace VikingAllfather.Example
             ZNet net = host.AddComponent<ZNet>(); if (joinHost == null) net.Host(worldName, port); else net.Join(joinHost, port);
             host.AddComponent<Game>().m_playerProfile = new PlayerProfile(playerName);
             host.AddComponent<Terminal>(); host.AddComponent<InventoryGui>(); new GameObject("Camera").AddComponent<GameCamera>();
-            ItemDrop wood = Item("Wood", 50, 1, ""), stone = Item("Stone", 50, 1, ""), raspberry = Item("Raspberry", 50, 1, ""), blueberry = Item("Blueberry", 50, 1, "");
-            ItemDrop club = Item("Club", 1, 4, ""), tunic = Item("Tunic", 1, 4, ""), helmet = Item("Helmet", 1, 1, "Festive"), stew = Item("Stew", 10, 1, ""), torch = Item("Torch", 1, 1, "");
+            ItemDrop wood = Item("Wood", 50, 1, ""), raspberry = Item("Raspberry", 50, 1, ""), blueberry = Item("Blueberry", 50, 1, "");
+            ItemDrop club = Item("Club", 1, 4, ""), tunic = Item("Tunic", 1, 4, ""), helmet = Item("Helmet", 1, 1, "Festive"), stew = Item("Stew", 10, 1, "");
             Workbench = new GameObject("Workbench").AddComponent<CraftingStation>(); Workbench.m_name = "Workbench";
             Forge = new GameObject("Forge").AddComponent<CraftingStation>(); Forge.m_name = "Forge"; Forge.m_upgrader = true;
-            Recipe(club, Workbench, false, Need(wood, 6, 3)); Recipe(tunic, Workbench, false, Need(wood, 4, 2)); Recipe(helmet, Workbench, false, Need(wood, 4, 2));
-            Recipe(torch, null, false, Need(wood, 1, 1), Need(stone, 1, 1)); Recipe(stew, null, true, Need(raspberry, 3, 3), Need(blueberry, 3, 3));
+            Recipe(club, Workbench, false, Need(wood, 6, 3)); Recipe(helmet, Workbench, false, Need(wood, 4, 2));
+            Recipe(stew, null, true, Need(raspberry, 3, 3), Need(blueberry, 3, 3));
             Piece wall = new GameObject("Wall").AddComponent<Piece>(); wall.m_name = "Wall"; wall.m_resources = new[] { Need(wood, 2, 0) }; ObjectDB.instance.m_pieces.Add(wall);
             Player player = Game.instance.SpawnPlayer();
             foreach (ItemDrop gear in new[] { club, tunic }) { ItemDrop.ItemData item = gear.m_itemData.Clone(); item.m_equipped = true; player.GetInventory().AddItem(item); }

@@ -47,16 +47,16 @@ namespace VikingAllfather
         private void Awake()
         {
             Instance = this;
-            menuKey = Config.Bind("General", "MenuKey", KeyCode.F7, "Key that opens and closes the menu.");
-            damage = Config.Bind("Combat", "DamageMultiplier", 1f, "Multiplier for your damage to others (1 to 100).");
-            criticalChance = Config.Bind("Combat", "CriticalChance", 0f, "Chance of a critical hit in percent (0 to 100).");
-            criticalScale = Config.Bind("Combat", "CriticalScale", 2f, "Extra multiplier of a critical hit (1 to 10).");
-            incomingReduction = Config.Bind("Combat", "IncomingReduction", 0f, "Reduction of damage you take in percent (0 to 100).");
-            allowRequests = Config.Bind("Remote", "AllowRequests", true, "Whether other players may ask to control your powers.");
-            allowPowers = Config.Bind("Remote", "AllowPowers", true, "Whether an allowed controller may switch your powers.");
-            idleSeconds = Config.Bind("Remote", "IdleSeconds", 300f, "Seconds without a command after which control ends.");
-            deathData = Config.Bind("Data", "Deaths", "", "Recorded deaths.");
-            bookmarkData = Config.Bind("Data", "Bookmarks", "", "Saved travel destinations.");
+            menuKey = Config.Bind("General", "MenuKey", KeyCode.F7, "Menu key.");
+            damage = Config.Bind("Combat", "DamageMultiplier", 1f, "1 to 100.");
+            criticalChance = Config.Bind("Combat", "CriticalChance", 0f, "Percent.");
+            criticalScale = Config.Bind("Combat", "CriticalScale", 2f, "1 to 10.");
+            incomingReduction = Config.Bind("Combat", "IncomingReduction", 0f, "Percent.");
+            allowRequests = Config.Bind("Remote", "AllowRequests", true, "Others may ask for control.");
+            allowPowers = Config.Bind("Remote", "AllowPowers", true, "A controller may switch powers.");
+            idleSeconds = Config.Bind("Remote", "IdleSeconds", 300f, "Control ends after this idle time.");
+            deathData = Config.Bind("Data", "Deaths", "", "Deaths.");
+            bookmarkData = Config.Bind("Data", "Bookmarks", "", "Bookmarks.");
             deaths.Load(deathData.Value);
             remote = new RemotePowers(this);
             harmony = new Harmony(Guid);
