@@ -57,7 +57,7 @@ namespace VikingAllfather.Example
                 case "hurt": WriteLine(creature.Attack(player, Number(word[1])) ? creature.m_name + " strikes; " + player.m_name + " health " + player.GetHealth() + "." : creature.m_name + " ignores " + player.m_name + "."); break;
                 case "fall": player.m_maxAirAltitude = player.transform.position.y + Number(word[1]); WriteLine(player.m_name + " falls " + word[1] + " m."); break;
                 case "use":
-                    player.UseStamina(Number(word[1])); player.UseEitr(Number(word[2]));
+                    player.m_stamina -= Number(word[1]); player.m_eitr -= Number(word[2]);
                     foreach (ItemDrop.ItemData item in inventory.GetEquippedItems()) item.m_durability = Mathf.Max(0f, item.m_durability - Number(word[3]));
                     break;
                 case "die": player.SetHealth(0f); break;
@@ -83,7 +83,7 @@ namespace VikingAllfather.Example
         private static void Show(Player player)
         {
             Character troll = World.Creature; GameCamera camera = GameCamera.instance; CraftingStation station = player.GetCurrentCraftingStation();
-            WriteLine($"{player.m_name} at {player.transform.position.ToString("F1")}{(player.IsDead() ? ", dead" : "")}, health {player.GetHealth()}/{player.GetMaxHealth()}, stamina {player.m_stamina}/{player.GetMaxStamina()}, eitr {player.m_eitr}/{player.GetMaxEitr()}, carry capacity {player.GetMaxCarryWeight()}, god mode {player.InGodMode()}, ghost mode {player.InGhostMode()}, flying {player.IsDebugFlying()}, station {(station ? station.m_name : "none")}, character {player.GetZDOID()}");
+            WriteLine($"{player.m_name} at {player.transform.position.ToString("F1")}{(player.IsDead() ? ", dead" : "")}, health {player.GetHealth()}/{player.GetMaxHealth()}, stamina {player.m_stamina}/{player.m_maxStamina}, eitr {player.m_eitr}/{player.m_maxEitr}, carry capacity {player.GetMaxCarryWeight()}, god mode {player.InGodMode()}, ghost mode {player.InGhostMode()}, flying {player.IsDebugFlying()}, station {(station ? station.m_name : "none")}, character {player.GetZDOID()}");
             WriteLine($"Inventory: {Items(player.GetInventory())}\n{troll.m_name} health {troll.GetHealth()}; camera at {camera.transform.position.ToString("F1")}, free fly {camera.InFreeFly()}; cursor {Cursor.lockState}; console open {Terminal.IsVisible()}; players online: {string.Join(", ", ZNet.instance.GetPlayerList().Select(info => info.m_name))}");
             WriteLine(GUI.Controls.Count == 0 ? "Menu closed." : string.Join("\n", GUI.Controls));
         }

@@ -69,8 +69,8 @@ namespace VikingAllfather
             Player player = Player.m_localPlayer;
             if (player && !player.IsDead())
             {
-                if (powers[(int)SharedPower.UnlimitedStamina]) player.AddStamina(player.GetMaxStamina());
-                if (powers[(int)SharedPower.UnlimitedEitr]) player.AddEitr(player.GetMaxEitr());
+                if (powers[(int)SharedPower.UnlimitedStamina]) player.m_stamina = player.m_maxStamina;
+                if (powers[(int)SharedPower.UnlimitedEitr]) player.m_eitr = player.m_maxEitr;
                 if (powers[(int)SharedPower.MaintainDurability]) Repair(player);
             }
             remote.Tick();
@@ -225,8 +225,8 @@ namespace VikingAllfather
             switch (action)
             {
                 case RemoteAction.Heal: player.Heal(player.GetMaxHealth()); return "Healed.";
-                case RemoteAction.RefillStamina: player.AddStamina(player.GetMaxStamina()); return "Stamina refilled.";
-                case RemoteAction.RefillEitr: player.AddEitr(player.GetMaxEitr()); return "Eitr refilled.";
+                case RemoteAction.RefillStamina: player.m_stamina = player.m_maxStamina; return "Stamina refilled.";
+                case RemoteAction.RefillEitr: player.m_eitr = player.m_maxEitr; return "Eitr refilled.";
                 case RemoteAction.Repair: Repair(player); return "Equipment repaired.";
                 case RemoteAction.Teleport: Teleport(destination); return "Teleported to " + destination.ToString("F1") + ".";
                 case RemoteAction.LatestDeath:

@@ -25,9 +25,13 @@ namespace VikingAllfather.Tests
         internal static void Click(string label) { Assert.True(GUI.Click(label), "No control labelled " + label); Frame(); }
         internal static string Value(string label) { return GUI.Controls.First(control => control.Text.Trim() == label).Value; }
         internal static bool Shows(string text) { return GUI.Controls.Any(control => control.Text.Contains(text)); }
+        internal static void Give(string item, int count) { ItemDrop.ItemData given = ObjectDB.instance.m_items.First(drop => drop.name == item).m_itemData.Clone(); given.m_stack = count; Player.m_localPlayer.GetInventory().AddItem(given); }
+        internal static Recipe Recipe(string item) { return ObjectDB.instance.m_recipes.First(recipe => recipe.name == item); }
+        internal static bool Craft(string item, ItemDrop.ItemData upgrade = null) { return InventoryGui.instance.Craft(Player.m_localPlayer, Recipe(item), upgrade); }
+        internal static int Count(string item) { return Player.m_localPlayer.GetInventory().CountItems(item); }
         /// <summary>
         /// Types into the field or slider drawn after the label that begins with labelStart.
         /// </summary>
-        internal static void Type(string labelStart, string text) { GUI.Type(GUI.Controls.First(control => control.Text.StartsWith(labelStart)).Number + 1, text); Frame(); }
+        internal static void Enter(string labelStart, string text) { GUI.Type(GUI.Controls.First(control => control.Text.StartsWith(labelStart)).Number + 1, text); Frame(); }
     }
 }
