@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -13,78 +12,64 @@ namespace VikingAllfather.Example
     /// </summary>
     internal static class Program
     {
-        private static int Main(string[] args)
+        private static void Main(string[] args)
         {
-            if (args.Length < 2 || (args[0] != "host" && args[0] != "join") || (args[0] == "join" && (args.Length < 3 || !args[2].Contains(':'))))
-            {
-                WriteLine("Usage: host NAME [PORT] [WORLD] | join NAME HOST:PORT"); return 1;
-            }
-            Player player = args[0] == "host" ? World.Start(args[1], args.Length > 3 ? args[3] : "Midgard", args.Length > 2 ? int.Parse(args[2], CultureInfo.InvariantCulture) : 2456) : World.Start(args[1], "", int.Parse(args[2].Split(':')[1], CultureInfo.InvariantCulture), args[2].Split(':')[0]);
+            string[] address = args[0] == "join" ? args[2].Split(':') : new[] { null, args.Length > 2 ? args[2] : "2456" };
+            Player player = World.Start(args[1], args.Length > 3 ? args[3] : "Midgard", int.Parse(address[1]), address[0]);
             ConcurrentQueue<string> commands = new ConcurrentQueue<string>();
             new Thread(() =>
             {
                 string line;
-                while ((line = ReadLine()) != null) if (line.Trim().StartsWith("wait ")) Thread.Sleep(TimeSpan.FromSeconds(double.Parse(line.Trim().Substring(5), CultureInfo.InvariantCulture))); else commands.Enqueue(line);
+                while ((line = ReadLine()) != null) if (line.StartsWith("wait ")) Thread.Sleep((int)(Number(line.Substring(5)) * 1000)); else commands.Enqueue(line);
                 commands.Enqueue("quit");
             }) { IsBackground = true }.Start();
-            DateTime last = DateTime.UtcNow;
-            while (true)
+            for (DateTime last = DateTime.UtcNow; ; last = DateTime.UtcNow)
             {
                 string command;
                 if (commands.TryDequeue(out command))
                 {
-                    try { if (!Apply(player, command.Split(' ', StringSplitOptions.RemoveEmptyEntries))) { Engine.Clear(); return 0; } }
+                    try { if (!Apply(player, command.Split(' ', StringSplitOptions.RemoveEmptyEntries))) { Engine.Clear(); return; } }
                     catch (Exception error) { WriteLine("Command failed: " + error.Message); }
                 }
-                Thread.Sleep(50); DateTime now = DateTime.UtcNow; Engine.Frame((float)(now - last).TotalSeconds); last = now;
+                Thread.Sleep(50); Engine.Frame((float)(DateTime.UtcNow - last).TotalSeconds);
             }
         }
         private static bool Apply(Player player, string[] word)
         {
-            if (word.Length == 0) return true;
-            Character creature = World.Creature; Inventory inventory = player.GetInventory();
-            string rest = string.Join(" ", word.Skip(1));
-            switch (word[0])
+            Character troll = World.Creature; Inventory inventory = player.GetInventory(); string rest = string.Join(" ", word.Skip(1));
+            switch (word.FirstOrDefault())
             {
                 case "press": foreach (string key in word.Skip(1)) Input.Press(key); break;
                 case "show": Show(player); break;
-                case "click":
-                    if (rest.StartsWith("#")) GUI.Click(int.Parse(rest.Substring(1), CultureInfo.InvariantCulture));
-                    else if (!GUI.Click(rest)) WriteLine("No control labelled " + rest + ".");
-                    break;
-                case "type": GUI.Type(int.Parse(word[1].TrimStart('#'), CultureInfo.InvariantCulture), string.Join(" ", word.Skip(2))); break;
-                case "hit": WriteLine(player.Attack(creature, Number(word[1])) ? creature.m_name + " health " + creature.GetHealth() + "." : "Nothing to strike."); break;
-                case "hurt": WriteLine(creature.Attack(player, Number(word[1])) ? creature.m_name + " strikes; " + player.m_name + " health " + player.GetHealth() + "." : creature.m_name + " ignores " + player.m_name + "."); break;
-                case "fall": player.m_maxAirAltitude = player.transform.position.y + Number(word[1]); WriteLine(player.m_name + " falls " + word[1] + " m."); break;
+                case "click": if (rest.StartsWith("#")) GUI.Click(int.Parse(rest.Substring(1))); else if (!GUI.Click(rest)) WriteLine("No control " + rest); break;
+                case "type": GUI.Type(int.Parse(word[1].TrimStart('#')), string.Join(" ", word.Skip(2))); break;
+                case "hit": player.Attack(troll, Number(word[1])); WriteLine("Troll health " + troll.GetHealth()); break;
+                case "hurt": WriteLine(troll.Attack(player, Number(word[1])) ? "Health " + player.GetHealth() : "The troll ignores you."); break;
+                case "fall": player.m_maxAirAltitude = player.transform.position.y + Number(word[1]); break;
                 case "use":
                     player.m_stamina -= Number(word[1]); player.m_eitr -= Number(word[2]);
-                    foreach (ItemDrop.ItemData item in inventory.GetEquippedItems()) item.m_durability = Mathf.Max(0f, item.m_durability - Number(word[3]));
+                    foreach (ItemDrop.ItemData item in inventory.GetEquippedItems()) item.m_durability -= Number(word[3]);
                     break;
                 case "die": player.SetHealth(0f); break;
-                case "respawn": Game.instance.RequestRespawn(); WriteLine(player.m_name + " respawned at " + player.transform.position.ToString("F1") + "."); break;
-                case "give":
-                    ItemDrop.ItemData given = ObjectDB.instance.m_items.First(item => item.name == word[1]).m_itemData.Clone(); given.m_stack = (int)Number(word[2]);
-                    inventory.AddItem(given); break;
-                case "station": player.SetCraftingStation(word[1] == "none" ? null : new[] { World.Workbench, World.Forge }.First(station => station.m_name == word[1])); break;
+                case "respawn": Game.instance.RequestRespawn(); break;
+                case "give": ItemDrop.ItemData given = ObjectDB.instance.m_items.First(item => item.name == word[1]).m_itemData.Clone(); given.m_stack = int.Parse(word[2]); inventory.AddItem(given); break;
+                case "station": player.SetCraftingStation(new[] { World.Workbench, World.Forge }.FirstOrDefault(station => station.m_name == word[1])); break;
                 case "craft":
                 case "upgrade":
-                    Recipe chosen = ObjectDB.instance.m_recipes.First(recipe => recipe.name == word[1]); ItemDrop.ItemData upgraded = word[0] == "upgrade" ? inventory.GetItem(word[1]) : null;
-                    bool done = InventoryGui.instance.Craft(player, chosen, upgraded);
-                    WriteLine((done ? "Done: " : "Refused: ") + word[0] + " " + word[1] + (InventoryGui.instance.m_tabUpgrade.gameObject.activeSelf ? " (upgrade tab shown)" : " (upgrade tab hidden)") + ". Inventory: " + Items(inventory)); break;
-                case "recipes": List<Recipe> available = new List<Recipe>(); player.GetAvailableRecipes(ref available); WriteLine("Recipes: " + string.Join(", ", available.Select(recipe => recipe.name))); break;
-                case "build": WriteLine((player.PlacePiece(ObjectDB.instance.m_pieces.First(piece => piece.m_name == word[1])) ? "Built " : "Missing materials for ") + word[1] + ". Inventory: " + Items(inventory)); break;
+                    bool done = InventoryGui.instance.Craft(player, ObjectDB.instance.m_recipes.First(recipe => recipe.name == word[1]), word[0] == "upgrade" ? inventory.GetItem(word[1]) : null);
+                    WriteLine((done ? "Done" : "Refused") + ", upgrade tab shown: " + InventoryGui.instance.m_tabUpgrade.gameObject.activeSelf + ". " + Items(inventory)); break;
+                case "recipes": List<Recipe> known = new List<Recipe>(); player.GetAvailableRecipes(ref known); WriteLine("Recipes: " + string.Join(", ", known.Select(recipe => recipe.name))); break;
+                case "build": WriteLine((player.PlacePiece(ObjectDB.instance.m_pieces.First(piece => piece.m_name == word[1])) ? "Built. " : "Missing materials. ") + Items(inventory)); break;
                 case "quit": return false;
-                default: WriteLine("Unknown command: " + word[0]); break;
             }
             return true;
         }
-        private static float Number(string text) { return float.Parse(text, CultureInfo.InvariantCulture); }
-        private static string Items(Inventory inventory) { return string.Join(", ", inventory.GetAllItems().Select(item => $"{item.m_shared.m_name} x{item.m_stack} quality {item.m_quality} durability {item.m_durability}/{item.GetMaxDurability()}{(item.m_equipped ? " equipped" : "")}")); }
+        private static float Number(string text) { return float.Parse(text, System.Globalization.CultureInfo.InvariantCulture); }
+        private static string Items(Inventory inventory) { return "Inventory: " + string.Join(", ", inventory.GetAllItems().Select(item => $"{item.m_shared.m_name} x{item.m_stack} quality {item.m_quality} durability {item.m_durability}{(item.m_equipped ? " equipped" : "")}")); }
         private static void Show(Player player)
         {
-            Character troll = World.Creature; GameCamera camera = GameCamera.instance; CraftingStation station = player.GetCurrentCraftingStation();
-            WriteLine($"{player.m_name} at {player.transform.position.ToString("F1")}{(player.IsDead() ? ", dead" : "")}, health {player.GetHealth()}/{player.GetMaxHealth()}, stamina {player.m_stamina}/{player.m_maxStamina}, eitr {player.m_eitr}/{player.m_maxEitr}, carry capacity {player.GetMaxCarryWeight()}, god mode {player.InGodMode()}, ghost mode {player.InGhostMode()}, flying {player.IsDebugFlying()}, station {(station ? station.m_name : "none")}, character {player.GetZDOID()}");
-            WriteLine($"Inventory: {Items(player.GetInventory())}\n{troll.m_name} health {troll.GetHealth()}; camera at {camera.transform.position.ToString("F1")}, free fly {camera.InFreeFly()}; cursor {Cursor.lockState}; console open {Terminal.IsVisible()}; players online: {string.Join(", ", ZNet.instance.GetPlayerList().Select(info => info.m_name))}");
+            WriteLine($"At {player.transform.position}, health {player.GetHealth()}, stamina {player.m_stamina}, eitr {player.m_eitr}, carry {player.GetMaxCarryWeight()}, god {player.m_godMode}, ghost {player.m_ghostMode}, flying {player.m_debugFly}, character {player.GetZDOID()}");
+            WriteLine($"{Items(player.GetInventory())}\nTroll health {World.Creature.GetHealth()}, camera at {GameCamera.instance.transform.position}, cursor {Cursor.lockState}, console open {Terminal.IsVisible()}, players {string.Join(", ", ZNet.instance.GetPlayerList().Select(info => info.m_name))}");
             WriteLine(GUI.Controls.Count == 0 ? "Menu closed." : string.Join("\n", GUI.Controls));
         }
     }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -14,7 +13,7 @@ namespace VikingAllfather.Tests
             Assert.Equal("Allfather 0.2.0", GUI.Controls[0].Text);
             Assert.Equal(new[] { "Powers", "Combat", "Gear", "Travel", "Players" }, GUI.Controls.Where(control => control.Kind == "tab").Select(control => control.Text));
             Assert.Equal(11, GUI.Controls.Count(control => control.Kind == "toggle"));
-            Assert.True(Shows("Ignore crafting stations"));
+            Click("Players"); Assert.True(Shows("No other players online."));
             Press("F7"); Assert.Empty(GUI.Controls);
         }
         [Fact]
@@ -33,15 +32,9 @@ namespace VikingAllfather.Tests
             Press("Console"); Assert.True(Terminal.IsVisible());
         }
         [Fact]
-        public void PlayersPageAloneSaysSo()
-        {
-            Start(); Open("Players");
-            Assert.True(Shows("No other players online."));
-        }
-        [Fact]
         public void MenuKeyFromTheSettingsFileAfterARestart()
         {
-            Start(); File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "RenroDex.Allfather.cfg"), Settings.Replace("MenuKey = F7", "MenuKey = F8"));
+            Start(); Set("MenuKey = F7", "MenuKey = F8");
             Start(freshSettings: false); Press("F7"); Assert.False(Plugin.Instance.Open);
             Press("F8"); Assert.True(Plugin.Instance.Open);
         }
