@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using VikingAllfather;
 namespace VikingAllfather; 
 [HarmonyPatch(typeof(PlayerController), "TakeInput")]internal static class InputPatch{static bool Prefix(ref bool __result){if(Plugin.Instance?.Open!=true&&Plugin.Instance?.TerrainCameraMode!=true)return true;__result=false;return false;}}
 /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using VikingAllfather;
 namespace VikingAllfather; 
 [HarmonyPatch(typeof(Character), "Damage")]internal static class CombatOutgoingPatch{static void Prefix(Character __instance,ref HitData hit)=>Plugin.Instance?.OutgoingCombat(__instance,ref hit);}
 [HarmonyPatch(typeof(Character), "RPC_Damage")]internal static class CombatIncomingPatch{static void Prefix(Character __instance,ref HitData hit)=>Plugin.Instance?.IncomingCombat(__instance,ref hit);}

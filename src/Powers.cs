@@ -1,4 +1,4 @@
-using HarmonyLib; using UnityEngine; using VikingAllfather;
+using HarmonyLib; using UnityEngine;
 namespace VikingAllfather; 
 [HarmonyPatch(typeof(Player), "GetMaxCarryWeight")]internal static class WeightPatch{static void Postfix(Player __instance,ref float __result){if(Plugin.Instance?.Weight==true&&Plugin.Instance.Local(__instance))__result=1000000f;}}
 /// <summary>
