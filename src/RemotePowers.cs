@@ -303,7 +303,7 @@ namespace VikingAllfather
             long oldController = controller, oldPending = pending; controller = pending = 0; token = ""; controllerCharacter = pendingCharacter = default(ZDOID); processedActions.Clear();
             // Each of the 11 switches is restored separately, so one failure doesn't stop the
             // rest. This happens only if a controller existed.
-            if (restore && oldController != 0 && Player.m_localPlayer) for (int i = 0; i < 11; i++) try { plugin.SetSharedPower((SharedPower)i, (baseline & (1 << i)) != 0); } catch (Exception error) { plugin.Note("Power restoration failed: " + error.Message); }
+            if (restore && oldController != 0 && Player.m_localPlayer) for (int i = 0; i < PowerRules.Count; i++) try { plugin.SetSharedPower((SharedPower)i, (baseline & (1 << i)) != 0); } catch (Exception error) { plugin.Note("Power restoration failed: " + error.Message); }
             // A former controller is told 3 (revoked). Otherwise a waiting requester is told 2
             // (declined).
             if (oldController != 0 && routed != null && Player.m_localPlayer) try { ReplyTo(oldController, 3, "", 0); } catch { }
