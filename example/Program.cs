@@ -52,7 +52,7 @@ namespace VikingAllfather.Example
                     break;
                 case "die": player.SetHealth(0f); break;
                 case "respawn": Game.instance.RequestRespawn(); break;
-                case "give": ItemDrop.ItemData given = ObjectDB.instance.m_items.First(item => item.name == word[1]).m_itemData.Clone(); given.m_stack = int.Parse(word[2]); inventory.AddItem(given); break;
+                case "give": World.Give(inventory, word[1], int.Parse(word[2])); break;
                 case "station": player.SetCraftingStation(new[] { World.Workbench, World.Forge }.FirstOrDefault(station => station.m_name == word[1])); break;
                 case "craft":
                 case "upgrade":

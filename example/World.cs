@@ -36,6 +36,7 @@ namespace VikingAllfather.Example
             new GameObject("BepInEx_Manager").AddComponent(plugin);
             return player;
         }
+        public static void Give(Inventory inventory, string item, int count) { ItemDrop.ItemData given = ObjectDB.instance.m_items.First(drop => drop.name == item).m_itemData.Clone(); given.m_stack = count; inventory.AddItem(given); }
         private static ItemDrop Item(string name, int stack, int maxQuality = 1, string dlc = "")
         {
             ItemDrop item = new GameObject(name).AddComponent<ItemDrop>(); item.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_maxStackSize = stack, m_maxQuality = maxQuality, m_dlc = dlc };

@@ -24,7 +24,7 @@ namespace VikingAllfather.Tests
         internal static void Open(string tab) { if (!Plugin.Instance.Open) Press("F7"); Click(tab); }
         internal static void Click(string label) { Assert.True(GUI.Click(label), label); Frame(); Frame(); }
         internal static bool Shows(string text) { return GUI.Controls.Any(control => control.Text.Contains(text)); }
-        internal static void Give(string item, int count) { ItemDrop.ItemData given = ObjectDB.instance.m_items.First(drop => drop.name == item).m_itemData.Clone(); given.m_stack = count; Player.m_localPlayer.GetInventory().AddItem(given); }
+        internal static void Give(string item, int count) { World.Give(Player.m_localPlayer.GetInventory(), item, count); }
         internal static Recipe Recipe(string item) { return ObjectDB.instance.m_recipes.First(recipe => recipe.name == item); }
         internal static bool Craft(string item, ItemDrop.ItemData upgrade = null) { return InventoryGui.instance.Craft(Player.m_localPlayer, Recipe(item), upgrade); }
         internal static int Count(string item) { return Player.m_localPlayer.GetInventory().CountItems(item); }
